@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 namespace AzureGrok
 {
     [Command(Name = "azuregrok", Description = "tunnel local ports to public urls and inspec traffic"), HelpOption]
-    [Subcommand(typeof(Http))]
+    [Subcommand(typeof(Http), typeof(tls))]
     class Program
     {
         private readonly ILogger<Program> _logger;
