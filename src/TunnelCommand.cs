@@ -17,6 +17,10 @@ namespace AzureGrok
 
         private const string KeyName = "Listen";
 
+        private static readonly string ConnectUrl = Environment.GetEnvironmentVariable("AZUREGROK_CONNECT_URL") ?? "https://connect.tunnel-service.example";
+
+        private static readonly string CdnUrl = Environment.GetEnvironmentVariable("AZUREGROK_CDN_URL") ?? "https://cdn.tunnel-service.example";
+
         public abstract string Type { get; }
 
         [Argument(0, Description = "a port or address to tunnel to")]
@@ -40,7 +44,7 @@ namespace AzureGrok
             var version = Assembly.GetEntryAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion    ;
             console.Write(0, 5, (ConsoleColor.White, $"{"Version", -20}"), (ConsoleColor.White, version));
             HttpClient http = new HttpClient();
-            var endpointstream = await http.GetStreamAsync("https://connect.tunnel-service.example/ProvisionEndpoint");
+            var endpointstream = await http.GetStreamAsync($"{ConnectUrl}/ProvisionEndpoint");
 
 
 
@@ -113,7 +117,7 @@ namespace AzureGrok
                     System.IO.File.Move(file, $"{file}.bak",true);
                     System.IO.File.Copy($"{file}.bak", file,true);
                     console.Write(0, 5, (ConsoleColor.White, $"{"Version", -20}"), (ConsoleColor.White, $"{Assembly.GetEntryAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion} (downloading)".PadRight(10,' ')));
-                    var binary = await http.GetStreamAsync($"https://cdn.tunnel-service.example/releases/AzureGrok/{newver}/AzureGrok.exe");
+                    var binary = await http.GetStreamAsync($"{CdnUrl}/releases/AzureGrok/{newver}/AzureGrok.exe");
              
                     using (var outb = File.Create(file))
                     {
