@@ -44,7 +44,7 @@ namespace AzureGrok
             var version = Assembly.GetEntryAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion    ;
             console.Write(0, 5, (ConsoleColor.White, $"{"Version", -20}"), (ConsoleColor.White, version));
             HttpClient http = new HttpClient();
-            var endpointstream = await http.GetStreamAsync($"{ConnectUrl}/ProvisionEndpoint");
+            var endpointstream = await http.GetStreamAsync($"{ConnectUrl}/ProvisionEndpoint" + (RemoteAddress == null ? "" : $"?remoteAddr={Uri.EscapeDataString(RemoteAddress)}"));
 
 
 

@@ -7,13 +7,13 @@ using System.Security.Cryptography;
 var app = WebApplication.Create(args);
 var releases = app.Configuration["Releases"] ?? "releases";
 
-app.MapGet("/ProvisionEndpoint", () =>
+app.MapGet("/ProvisionEndpoint", (string remoteAddr) =>
 {
     var socket = new TcpListener(IPAddress.Loopback, 0);
     socket.Start();
     var port = ((IPEndPoint)socket.LocalEndpoint).Port;
     socket.Stop();
-    var name = "t" + Guid.NewGuid().ToString("N")[..12];
+    var name = remoteAddr ?? "t" + Guid.NewGuid().ToString("N")[..12];
     var versions = Directory.Exists(releases) ? Directory.GetDirectories(releases).Select(Path.GetFileName) : [];
     return new
     {
