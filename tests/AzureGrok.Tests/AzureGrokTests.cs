@@ -35,7 +35,7 @@ namespace AzureGrok.Tests
         });
 
         private Running Azuregrok(string arguments, string directory = null, string environment = "") =>
-            new($"{environment} AZUREGROK_CONNECT_URL={service.Url} AZUREGROK_CDN_URL={service.Url} dotnet AzureGrok.dll {arguments}", directory ?? AppContext.BaseDirectory);
+            new($"{environment} AZUREGROK_CONNECT_URL={service.Url} AZUREGROK_CDN_URL={service.Url} exec dotnet AzureGrok.dll {arguments}", directory ?? AppContext.BaseDirectory);
 
         private static int FreePort()
         {
