@@ -117,16 +117,24 @@ namespace AzureGrok
                     System.IO.File.Move(file, $"{file}.bak",true);
                     System.IO.File.Copy($"{file}.bak", file,true);
                     console.Write(0, 5, (ConsoleColor.White, $"{"Version", -20}"), (ConsoleColor.White, $"{Assembly.GetEntryAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion} (downloading)".PadRight(10,' ')));
-                    var binary = await http.GetStreamAsync($"{CdnUrl}/releases/AzureGrok/{newver}/AzureGrok.exe");
-             
-                    using (var outb = File.Create(file))
+                    try
                     {
+                        var binary = await http.GetStreamAsync($"{CdnUrl}/releases/AzureGrok/{newver}/AzureGrok.exe");
+             
+                        using (var outb = File.Create($"{file}.new"))
+                        {
 
-                        await binary.CopyToAsync(outb);
+                            await binary.CopyToAsync(outb);
                     
-                    }
+                        }
+                        System.IO.File.Move($"{file}.new", file, true);
                 
-                    console.Write(0, 5, (ConsoleColor.White, $"{"Version", -20}"), (ConsoleColor.White, $"{Assembly.GetEntryAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion} (restart to update)".PadRight(10,' ')));
+                        console.Write(0, 5, (ConsoleColor.White, $"{"Version", -20}"), (ConsoleColor.White, $"{Assembly.GetEntryAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion} (restart to update)".PadRight(10,' ')));
+                    }
+                    catch (Exception)
+                    {
+                        console.Write(0, 5, (ConsoleColor.White, $"{"Version", -20}"), (ConsoleColor.White, $"{version} (update failed)".PadRight(30,' ')));
+                    }
 
                 }
                 if(key.KeyChar == 'c' && key.Modifiers == ConsoleModifiers.Control)

@@ -35,7 +35,7 @@ namespace AzureGrok.Tests
         });
 
         private Running Azuregrok(string arguments, string directory = null, string environment = "") =>
-            new($"{environment} AZUREGROK_CONNECT_URL={service.Url} AZUREGROK_CDN_URL={service.Url} exec dotnet AzureGrok.dll {arguments}", directory ?? AppContext.BaseDirectory);
+            new($"AZUREGROK_CONNECT_URL={service.Url} AZUREGROK_CDN_URL={service.Url} {environment} exec dotnet AzureGrok.dll {arguments}", directory ?? AppContext.BaseDirectory);
 
         private static int FreePort()
         {
@@ -114,14 +114,20 @@ namespace AzureGrok.Tests
             Assert.Equal("served over tls", await client.GetStringAsync(endpoint + "page.txt"));
         }
 
-        [Fact]
-        public void CtrlUDownloadsTheLatestReleaseOverTheBuild()
+        private static string CopyOfTheBuild()
         {
             var copy = Directory.CreateTempSubdirectory().FullName;
             foreach (var file in Directory.GetFiles(AppContext.BaseDirectory))
             {
                 File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
             }
+            return copy;
+        }
+
+        [Fact]
+        public void CtrlUDownloadsTheLatestReleaseOverTheBuild()
+        {
+            var copy = CopyOfTheBuild();
             using var azuregrok = Azuregrok($"http {FreePort()}", copy);
             azuregrok.WaitFor(@"1\.0\.0 (\(ctrl\+u to update\))");
             azuregrok.WaitFor(Forwarding);
@@ -131,6 +137,29 @@ namespace AzureGrok.Tests
             azuregrok.WaitFor(@"(\(restart to update\))");
             Assert.Equal("new build", File.ReadAllText(Path.Combine(copy, "AzureGrok.dll")));
             Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "AzureGrok.dll")), File.ReadAllBytes(Path.Combine(copy, "AzureGrok.dll.bak")));
+        }
+
+        [Fact]
+        public void CtrlUKeepsTheBuildAndTheSessionWhenTheDownloadBreaksOff()
+        {
+            var cdn = new TcpListener(IPAddress.Loopback, 0);
+            cdn.Start();
+            _ = Task.Run(async () =>
+            {
+                using var socket = await cdn.AcceptSocketAsync();
+                await socket.ReceiveAsync(new byte[4096]);
+                await socket.SendAsync("HTTP/1.1 200 OK\r\nContent-Length: 100000\r\n\r\npartial"u8.ToArray());
+            });
+            var copy = CopyOfTheBuild();
+            using var azuregrok = Azuregrok($"http {FreePort()}", copy, $"AZUREGROK_CDN_URL=http://{cdn.LocalEndpoint}");
+            azuregrok.WaitFor(Forwarding);
+
+            azuregrok.Send("\x15");
+
+            azuregrok.WaitFor(@"(\(update failed\))");
+            Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "AzureGrok.dll")), File.ReadAllBytes(Path.Combine(copy, "AzureGrok.dll")));
+            azuregrok.Send("\x03");
+            Assert.Equal(0, azuregrok.Exit());
         }
 
         [Fact]
