@@ -6,7 +6,6 @@ using McMaster.Extensions.CommandLineUtils;
 using Microsoft.Azure.Relay;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.IO;
 
 namespace AzureGrok
@@ -37,11 +36,11 @@ namespace AzureGrok
             console.BackgroundColor = ConsoleColor.Black;
             Console.Clear();
             var hostHeader = HostHeader;
-            console.Write(0, 0, (ConsoleColor.Magenta, "azuregrok"), (ConsoleColor.White, " by "), (ConsoleColor.White, $" @devauthor".PadRight(100, ' ')));
+            console.Write(0, 0, (ConsoleColor.Magenta, "azuregrok"), (ConsoleColor.White, " by "), (ConsoleColor.White, " @devauthor".PadRight(100, ' ')));
             console.Write(Console.WindowWidth - "(Ctrl+C to quit)".Length, 0, (ConsoleColor.White, "(Ctrl+C to quit)"));
             console.Write(0, 3, (ConsoleColor.Green, $"{"Session Status",-20}"), (ConsoleColor.White, "Connecting"));
 
-            var version = Assembly.GetEntryAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion    ;
+            var version = Assembly.GetEntryAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion;
             console.Write(0, 5, (ConsoleColor.White, $"{"Version", -20}"), (ConsoleColor.White, version));
             HttpClient http = new HttpClient();
             var endpointstream = await http.GetStreamAsync($"{ConnectUrl}/ProvisionEndpoint" + (RemoteAddress == null ? "" : $"?remoteAddr={Uri.EscapeDataString(RemoteAddress)}"));
