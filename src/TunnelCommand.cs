@@ -115,7 +115,7 @@ namespace AzureGrok
                     var file = Assembly.GetEntryAssembly().Location;
                     System.IO.File.Move(file, $"{file}.bak",true);
                     System.IO.File.Copy($"{file}.bak", file,true);
-                    console.Write(0, 5, (ConsoleColor.White, $"{"Version", -20}"), (ConsoleColor.White, $"{Assembly.GetEntryAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion} (downloading)".PadRight(10,' ')));
+                    console.Write(0, 5, (ConsoleColor.White, $"{"Version", -20}"), (ConsoleColor.White, $"{version} (downloading)".PadRight(10,' ')));
                     try
                     {
                         var binary = await http.GetStreamAsync($"{CdnUrl}/releases/AzureGrok/{newver}/AzureGrok.exe");
@@ -128,7 +128,7 @@ namespace AzureGrok
                         }
                         System.IO.File.Move($"{file}.new", file, true);
                 
-                        console.Write(0, 5, (ConsoleColor.White, $"{"Version", -20}"), (ConsoleColor.White, $"{Assembly.GetEntryAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion} (restart to update)".PadRight(10,' ')));
+                        console.Write(0, 5, (ConsoleColor.White, $"{"Version", -20}"), (ConsoleColor.White, $"{version} (restart to update)".PadRight(10,' ')));
                     }
                     catch (Exception)
                     {
